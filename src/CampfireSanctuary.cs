@@ -58,7 +58,7 @@ namespace CampfireSanctuary
                 TfaWeatherCompat.Install();
             }
             catch {
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
                 TfaWeatherCompat.Uninstall();
                 SanctuaryZone.Reset();
                 throw;
@@ -77,7 +77,7 @@ namespace CampfireSanctuary
         /// </summary>
         private void OnDestroy()
         {
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             TfaWeatherCompat.Uninstall();
             SanctuaryBorder.Cleanup();
             SanctuaryZone.Reset();

@@ -179,11 +179,11 @@ namespace CampfireSanctuary
         }
 
         /// <summary>
-        /// UnpatchSelf removes only patches made under Owner.
+        /// UnpatchAll(Owner) removes only patches made under Owner.
         /// </summary>
         internal static void Uninstall()
         {
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(Owner);
             harmony = null;
             climbCharacter = null;
             carried = null;
