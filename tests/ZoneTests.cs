@@ -20,13 +20,14 @@ namespace CampfireSanctuary.Tests
         }
 
         [Fact]
-        public void NobodyIsProtectedWithoutAnUnlitCampLeadingToTheNextSegment()
+        public void ProtectionEndsAtOnceWithoutAnUnlitNextStageCampOrOutsideTheRadius()
         {
             foreach (Action<World> change in new Action<World>[] {
                 w => w.Camp.advanceToSegment = Segment.Stage3,
                 w => w.Root.SetActive(false),
                 w => w.Map.currentSegment = Segment.Stage2,
                 w => w.Camp.Lit = true,
+                w => w.Players[0].transform.position = World.Outside,
             }) {
                 using var world = new World();
                 world.Load();
@@ -47,15 +48,6 @@ namespace CampfireSanctuary.Tests
             world.Players[4].photonView.ViewID = 0;
             world.Load();
             Assert.Equal(new[] { true, false, false, false, false }, world.Protected());
-        }
-
-        [Fact]
-        public void APlayerWhoWalksOutIsUnprotectedAtOnce()
-        {
-            using var world = new World();
-            world.Load();
-            world.Players[0].transform.position = World.Outside;
-            Assert.False(SanctuaryZone.IsProtected(world.Players[0]));
         }
 
         [Fact]
