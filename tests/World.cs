@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using CampfireSanctuary;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
