@@ -30,7 +30,6 @@ bar.shield.transform.SetParent(barObject.transform);
 bar.shield.AddComponent<Graphic>();
 bar.shield.SetActive(false);
 
-var players = new List<Character>();
 var afflictions = new List<CharacterAfflictions>();
 foreach (string arg in args.Length > 0 ? args : new[] { "3,0,4", "12,0,16", "30,0,0" }) {
     float[] v = Array.ConvertAll(arg.Split(','),
@@ -39,13 +38,12 @@ foreach (string arg in args.Length > 0 ? args : new[] { "3,0,4", "12,0,16", "30,
         Console.WriteLine($"Skipped '{arg}': a player is x,y,z.");
         continue;
     }
-    var body = new GameObject("Player" + (players.Count + 1));
+    var body = new GameObject("Player" + (afflictions.Count + 1));
     body.transform.position = new Vector3(v[0], v[1], v[2]);
-    body.AddComponent<PhotonView>().ViewID = players.Count + 1;
-    players.Add(body.AddComponent<Character>());
-    afflictions.Add(new CharacterAfflictions { character = players[^1] });
+    body.AddComponent<PhotonView>().ViewID = afflictions.Count + 1;
+    afflictions.Add(new CharacterAfflictions { character = body.AddComponent<Character>() });
 }
-if (players.Count > 0) Character.observedCharacter = Character.localCharacter = players[0];
+if (afflictions.Count > 0) Character.observedCharacter = Character.localCharacter = afflictions[0].character;
 
 var loader = new GameObject("BepInEx_Manager");
 loader.AddComponent<Plugin>();

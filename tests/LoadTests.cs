@@ -52,8 +52,9 @@ namespace CampfireSanctuary.Tests
         /// </summary>
         private static IEnumerable<CodeInstruction> DropForce(IEnumerable<CodeInstruction> instructions)
         {
+            var addForce = AccessTools.Method(typeof(Character), "AddForce");
             foreach (CodeInstruction instruction in instructions) {
-                if (instruction.Calls(AccessTools.Method(typeof(Character), "AddForce"))) {
+                if (instruction.Calls(addForce)) {
                     instruction.opcode = OpCodes.Call;
                     instruction.operand = AccessTools.Method(typeof(LoadTests), nameof(Ignore));
                 }
