@@ -110,7 +110,7 @@ namespace CampfireSanctuary
         /// Holds the GetInstanceID of the last logged camp, or -1 when none; together with
         /// lastCount it only decides when a verbose log line is written.
         /// </summary>
-        private static int lastCampViewId = -1;
+        private static int lastCampInstanceId = -1;
         private static int lastCount = -1;
         private static int cachedSegment = -1;
 
@@ -123,7 +123,7 @@ namespace CampfireSanctuary
             cachedSegment = -1;
             // Zero times make the next Refresh and camp search run at once.
             nextScan = nextCampSearch = 0f;
-            lastCampViewId = lastCount = -1;
+            lastCampInstanceId = lastCount = -1;
         }
 
         /// <summary>
@@ -173,12 +173,12 @@ namespace CampfireSanctuary
             if (map == null) return;
             int segment = (int)map.GetCurrentSegment();
             Campfire camp = FindCurrentExit(segment);
-            // Resetting lastCampViewId to -1 makes the "no active" line appear once, on the
+            // Resetting lastCampInstanceId to -1 makes the "no active" line appear once, on the
             // transition, rather than on every scan.
             if (camp == null || camp.Lit) {
-                if (lastCampViewId != -1 && Plugin.Verbose != null && Plugin.Verbose.Value)
+                if (lastCampInstanceId != -1 && Plugin.Verbose != null && Plugin.Verbose.Value)
                     Plugin.Log.LogInfo("[camp-sanctuary] no active unlit progression campfire.");
-                lastCampViewId = -1; lastCount = 0;
+                lastCampInstanceId = -1; lastCount = 0;
                 return;
             }
             activeCamp = camp;
@@ -194,8 +194,8 @@ namespace CampfireSanctuary
             // while verbose logging is on.
             int trackedProtected = ProtectedViews.Count;
             if (Plugin.Verbose != null && Plugin.Verbose.Value &&
-                (lastCampViewId != camp.GetInstanceID() || lastCount != trackedProtected)) {
-                lastCampViewId = camp.GetInstanceID(); lastCount = trackedProtected;
+                (lastCampInstanceId != camp.GetInstanceID() || lastCount != trackedProtected)) {
+                lastCampInstanceId = camp.GetInstanceID(); lastCount = trackedProtected;
                 Plugin.Log.LogInfo("[camp-sanctuary] camp=" + camp.name +
                     " segment=" + segment + " protected=" + trackedProtected);
             }
