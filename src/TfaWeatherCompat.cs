@@ -334,11 +334,11 @@ namespace CampfireSanctuary
             if (!SanctuaryZone.IsProtected(Character.localCharacter)) return true;
             // An active grip is let go through TFA's own ReleaseGrip with the current time and a
             // reason string.
-            if (gripOn((object)__instance))
-                releaseGrip.Invoke((object)__instance,
+            if (gripOn(__instance))
+                releaseGrip.Invoke(__instance,
                     new object[] { Time.time, "campfire sanctuary" });
             // The kick flag is cleared even when no grip was on, and the step itself is skipped.
-            setGripKick((object)__instance, false);
+            setGripKick(__instance, false);
             return false;
         }
 
