@@ -187,8 +187,7 @@ namespace CampfireSanctuary
             foreach (Character ch in PlayerHandler.GetAllPlayerCharacters()) {
                 if (ch == null || ch.data == null || ch.data.dead || ch.isBot || ch.isZombie ||
                     ch.photonView == null || ch.photonView.ViewID == 0) continue;
-                Vector3 d = ch.Center - center;
-                if (d.sqrMagnitude <= r2) ProtectedViews.Add(ch.photonView.ViewID);
+                if ((ch.Center - center).sqrMagnitude <= r2) ProtectedViews.Add(ch.photonView.ViewID);
             }
             // Logs only when the camp or the protected count changes; both trackers advance only
             // while verbose logging is on.

@@ -284,8 +284,7 @@ namespace CampfireSanctuary
         /// </summary>
         private static bool FeverCarry()
         {
-            var c = carried.GetValue(null) as Character;
-            if (!SanctuaryZone.IsProtected(c)) return true;
+            if (!SanctuaryZone.IsProtected(carried.GetValue(null) as Character)) return true;
             carried.SetValue(null, null);
             return false;
         }
